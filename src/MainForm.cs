@@ -1121,17 +1121,19 @@ namespace RecFlare
             req.Method = method;
             req.Timeout = 20000;
             req.Accept = "application/json";
-            if (body != null)
-            {
-                // JavaScriptSerializer writes bools as true and false and ints as numbers, which
-                // are the shapes the flag and ban bodies send.
-                byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
-                req.ContentType = "application/json";
-                req.ContentLength = data.Length;
-                using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
-            }
             try
             {
+                // The body is written inside the try, as writing it is what connects, so a
+                // refused connection gets the "not running" note below.
+                if (body != null)
+                {
+                    // JavaScriptSerializer writes bools as true and false and ints as numbers, which
+                    // are the shapes the flag and ban bodies send.
+                    byte[] data = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(body));
+                    req.ContentType = "application/json";
+                    req.ContentLength = data.Length;
+                    using (Stream s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+                }
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 using (StreamReader reader = new StreamReader(resp.GetResponseStream()))
                     return ParseObject(reader.ReadToEnd());
