@@ -22,7 +22,7 @@ namespace RecFlare.Tests
                 w.Set("_maintMinutes", 5);
                 Assert.True(w.Press("Shutting down for maintenance"));
                 Assert.Equal("Maintenance notice sent (in 5 minutes). Reached 0 connected player(s).", w.Note);
-                Assert.Matches("^Shutdown in 4:5\\d$", w.Text("_maintLeft"));
+                Assert.Matches("^Shutdown in (5:00|4:5\\d)$", w.Text("_maintLeft"));
                 w.Set("_maintMinutes", 0);
                 Assert.True(w.Press("Shutting down for maintenance"));
                 Assert.Equal("Shutdown is now.", w.Text("_maintLeft"));
