@@ -50,7 +50,7 @@ namespace RecFlare.Tests
         [Fact]
         public void SetAndClearPasswordOnTheSelectedAccount()
         {
-            int id = (int)_stack.Api("accounts", new { username = "p" + System.Guid.NewGuid().ToString("N").Substring(0, 8), password = "", isDeveloper = false })["accountId"];
+            int id = _stack.NewAccount("");
             using (Window w = new Window(_stack))
             {
                 Assert.EndsWith("|none", w.Row("_accounts", id));

@@ -98,10 +98,10 @@ namespace RecFlare.Tests
             }
         }
 
-        public int NewAccount()
+        public int NewAccount(string password = "secret")
         {
             string name = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
-            return (int)Api("accounts", new { username = name, password = "secret", isDeveloper = false })["accountId"];
+            return (int)Api("accounts", new { username = name, password = password, isDeveloper = false })["accountId"];
         }
 
         public Dictionary<string, object> Account(int id)
