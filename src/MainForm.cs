@@ -1147,7 +1147,10 @@ namespace RecFlare
                 using (StreamReader reader = new StreamReader(resp.GetResponseStream()))
                 {
                     string text = reader.ReadToEnd();
-                    Dictionary<string, object> fail = ParseObject(text);
+                    Dictionary<string, object> fail;
+                    // A body that is not JSON, such as a plain-text or HTML error page, has no
+                    // error field, so the rules below still apply to it.
+                    try { fail = ParseObject(text); } catch (Exception) { fail = new Dictionary<string, object>(); }
                     string error = Cell(fail, "error");
                     // A 404 with no error text, or with unknown_service, means the running API
                     // lacks the admin routes. A restart of the API is suggested instead of showing

@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -59,6 +62,48 @@ namespace RecFlare.Tests
                 w.Type("_toolPlayerId", "999999");
                 Assert.True(w.Press("Set level"));
                 Assert.Equal("No account 999999.", w.Note);
+            }
+
+            // An API that crashes, or another server on the port, answers in plain text or HTML.
+            _stack.StopApi();
+            HttpListener other = new HttpListener();
+            other.Prefixes.Add("http://127.0.0.1:2057/");
+            other.Start();
+            Thread answers = new Thread(delegate ()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext call = other.GetContext();
+                        bool level = call.Request.Url.AbsolutePath.EndsWith("/player/level");
+                        byte[] text = Encoding.UTF8.GetBytes(level ? "Worker threw: boom" : "<html><body>Not Found</body></html>");
+                        call.Response.StatusCode = level ? 500 : 404;
+                        call.Response.OutputStream.Write(text, 0, text.Length);
+                        call.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // The listener was stopped.
+                }
+            });
+            answers.IsBackground = true;
+            answers.Start();
+            try
+            {
+                using (Window w = new Window(_stack))
+                {
+                    Assert.StartsWith("Account tools are not loaded yet.", w.Note);
+                    w.Type("_toolPlayerId", "1");
+                    Assert.True(w.Press("Set level"));
+                    Assert.Equal("Worker threw: boom", w.Note);
+                }
+            }
+            finally
+            {
+                other.Stop();
+                _stack.StartApi();
             }
         }
 
