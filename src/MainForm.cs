@@ -967,10 +967,10 @@ namespace RecFlare
                 // both 0, because a zero-length ban would end at once.
                 bool permanent = _banPermanent.Checked || (_banDays.Value == 0 && _banHours.Value == 0);
 
-                string length = "never";
+                string endsAt = "never";
                 if (!permanent)
-                    length = DateTime.UtcNow.AddDays((double)_banDays.Value).AddHours((double)_banHours.Value).ToString("yyyy-MM-dd HH:mm") + " UTC";
-                if (!Confirm("Ban account " + id + (permanent ? " permanently?" : " until " + length + "?"))) return;
+                    endsAt = DateTime.UtcNow.AddDays((double)_banDays.Value).AddHours((double)_banHours.Value).ToString("yyyy-MM-dd HH:mm") + " UTC";
+                if (!Confirm("Ban account " + id + (permanent ? " permanently?" : " until " + endsAt + "?"))) return;
 
                 Dictionary<string, object> body = new Dictionary<string, object>();
                 body["accountId"] = id;
