@@ -412,7 +412,7 @@ namespace RecFlare
             _toolBadge.Location = new Point(12, 30);
             _toolBadge.Width = 210;
             badge.Controls.Add(_toolBadge);
-            badge.Controls.Add(MakeButton("Set badge", delegate { GiveBadge(); }));
+            badge.Controls.Add(MakeButton("Set badge", delegate { SetPlayerBadge(); }));
             badge.Controls[1].Location = new Point(230, 28);
             body.Controls.Add(badge);
 
@@ -886,7 +886,7 @@ namespace RecFlare
             catch (Exception e) { Note(e.Message); }
         }
 
-        private void GiveBadge()
+        private void SetPlayerBadge()
         {
             try
             {
