@@ -1172,8 +1172,7 @@ namespace RecFlare
             // A missing, null or non-list value gives an empty list, so callers can loop and Count
             // without checks.
             if (root == null || !root.TryGetValue(key, out value) || value == null) return new ArrayList();
-            IList list = value as IList;
-            return list != null ? list : new ArrayList();
+            return value as IList ?? new ArrayList();
         }
 
         private static Dictionary<string, object> ParseObject(string json)
