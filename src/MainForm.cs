@@ -1325,8 +1325,7 @@ namespace RecFlare
                 // The match ignores case, so any line containing "error" in any casing qualifies,
                 // as does a std::terminate line. The newest such line wins.
                 if (line.IndexOf("std::terminate", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    line.IndexOf("ERROR", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    line.IndexOf("Error", StringComparison.OrdinalIgnoreCase) >= 0)
+                    line.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0)
                     return line.Length > 220 ? line.Substring(0, 220) : line;
             }
             // When no line matches, the last non-empty line is shown instead, cut to 220
