@@ -1412,8 +1412,8 @@ namespace RecFlare
             if (_logPick.Items.Count == 0) return;
             // Items are plain strings, so IndexOf finds the previous selection by equal text. If
             // it is gone, the first item is selected.
-            int k = keep == null ? -1 : _logPick.Items.IndexOf(keep);
-            _logPick.SelectedIndex = k < 0 ? 0 : k;
+            int keptIndex = keep == null ? -1 : _logPick.Items.IndexOf(keep);
+            _logPick.SelectedIndex = keptIndex < 0 ? 0 : keptIndex;
         }
 
         private void AddLogItem(string name)
